@@ -141,7 +141,7 @@ namespace Sage.Install.Tools.STO98HardLinkCleaner
         private static int CleanHardLinks(Patch patch, string sSharedPath, string sHardLinkPath)
         {
             int iRet = 0;
-            string sPath = "";
+            string sExtension = "";
 
             try
             {
@@ -188,11 +188,11 @@ namespace Sage.Install.Tools.STO98HardLinkCleaner
                             // Only files with a .exe extension, in any case, are handled. Files
                             // with no extension or a null extension are skipped without a log
                             // line.
-                            sPath = Path.GetExtension(currentFile.TargetFile);
+                            sExtension = Path.GetExtension(currentFile.TargetFile);
 
-                            if (!(String.IsNullOrEmpty(sPath)))
+                            if (!(String.IsNullOrEmpty(sExtension)))
                             {
-                                if (sPath.ToLower() == ".exe")
+                                if (sExtension.ToLower() == ".exe")
                                 {
                                     Trace.WriteLine("      Current File:  " + currentFile.TargetFile);
 
